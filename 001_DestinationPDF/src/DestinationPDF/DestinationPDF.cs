@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
 
-using PdfSharp;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
+using PdfSharpCore;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Utils;
 
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using SixLabors.ImageSharp.PixelFormats;
 
 using System.Web.Script.Serialization;
 using System.IO;
@@ -100,13 +103,16 @@ namespace DestinationPDF
                 sectionPdf.PageSetup.RightMargin = DocAttributes.MarginRight != null ? new Unit(DocAttributes.MarginRight.Value) : sectionPdf.PageSetup.RightMargin;
 
                 //--Layout
-                MigraDoc.DocumentObjectModel.Tables.Table tableLayout = sectionPdf.AddTable();
-                MigraDoc.DocumentObjectModel.Tables.Column columnTable = tableLayout.AddColumn();
+                MigraDocCore.DocumentObjectModel.Tables.Table tableLayout = sectionPdf.AddTable();
+                MigraDocCore.DocumentObjectModel.Tables.Column columnTable = tableLayout.AddColumn();
                 columnTable.Width =(float)DocMigra.DefaultPageSetup.PageWidth - (float)DocMigra.DefaultPageSetup.LeftMargin - (float)DocMigra.DefaultPageSetup.RightMargin;
 
                 //--Render output
                 DocumentRenderer renderObj = new DocumentRenderer(DocMigra);
                 
+                //--Image source of the widgets' images
+                ImageSource.ImageSourceImpl = ImageSource.ImageSourceImpl ?? new ImageSharpImageSource<Rgba32>();
+
                 //--Generate widgets
                 foreach (PDFWidget pdfWidgetItem in Widgets)
                 {
@@ -134,7 +140,6 @@ namespace DestinationPDF
                     Doc.AddPage(pdfPageNew);
                     XGraphics xgTmp = XGraphics.FromPdfPage(pdfPageNew);
                     xgTmp.MUH = PdfFontEncoding.Unicode;
-                    xgTmp.MFEH = PdfFontEmbedding.Always;
 
                     renderObj.RenderPage(xgTmp, pageNumber + 1);
                 }

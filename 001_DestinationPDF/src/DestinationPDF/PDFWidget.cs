@@ -2,8 +2,9 @@ using System;
 
 using System.Web.Script.Serialization;
 
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
 
 using HTMLShot;
 using System.Drawing;
@@ -73,8 +74,8 @@ namespace DestinationPDF
 
                 //--Add shot to pdf
                 var row = tableLayout.AddRow();
-                var cell = new MigraDoc.DocumentObjectModel.Tables.Cell();
-                cell.AddImage(tempFilePath);
+                var cell = new MigraDocCore.DocumentObjectModel.Tables.Cell();
+                cell.AddImage(ImageSource.FromFile(tempFilePath));
 
                 row.Cells.Add(cell);
             }
@@ -105,7 +106,7 @@ namespace DestinationPDF
             {
                 //--Add text to pdf
                 var row = tableLayout.AddRow();
-                var cell = new MigraDoc.DocumentObjectModel.Tables.Cell();
+                var cell = new MigraDocCore.DocumentObjectModel.Tables.Cell();
 
                 var paragraphObj = cell.AddParagraph();
                 paragraphObj.AddFormattedText(Value);

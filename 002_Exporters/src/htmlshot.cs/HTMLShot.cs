@@ -7,6 +7,8 @@ using System.Text.RegularExpressions;
 using System.IO;
 using System.Text;
 
+namespace HTMLShot
+{
 public static class HTMLShot
 {
     /// <summary>
@@ -478,4 +480,5 @@ public static class HTMLShot
         public int? Height;
     }
     #endregion ScreenShot
+}
 }

@@ -1,0 +1,7 @@
+namespace HTMLShot
+{
+    public interface IExporter
+    {
+        object DrawFile(object parameters);
+    }
+}
