@@ -68,7 +68,7 @@ namespace DestinationPDF
                             pdfWidgetAttribs.Width != null ? (int)pdfWidgetAttribs.Width : (int?)null,
                             pdfWidgetAttribs.Height != null ? (int)pdfWidgetAttribs.Height : (int?)null);
 
-                string tempFilePath = Path.GetTempFileName().Replace("tmp", "png");
+                string tempFilePath = Path.ChangeExtension(Path.GetTempFileName(), "png");
                 objBit.Save(tempFilePath, System.Drawing.Imaging.ImageFormat.Png);
                 objBit.Dispose();
 

@@ -296,7 +296,7 @@ public static class HTMLShot
 
         public ScreenShot(ScreenShotParameters scp)
         {
-            this.TempFilePath = Path.GetTempFileName().Replace("tmp", "html");
+            this.TempFilePath = Path.ChangeExtension(Path.GetTempFileName(), "html");
             this.Parameters = scp;
             this.StartSTAThread();
         }

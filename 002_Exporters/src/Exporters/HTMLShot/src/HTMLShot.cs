@@ -45,7 +45,7 @@ namespace HTMLShot
         {
             try
             {
-                TempFilePath = Path.GetTempFileName().Replace("tmp", "html");
+                TempFilePath = Path.ChangeExtension(Path.GetTempFileName(), "html");
                 Parameters = htlmsParams;
                 Parameters.FullUrl = ValidateURL(Parameters.URL);
                 MsLog = "";
