@@ -12,12 +12,12 @@ namespace Tests
 {
     public class DestinationPDFTests
     {
-        private static List<DestinationPDF.PDFWidget> TextWidgets(int count)
+        private static List<DestinationPDF.PDFWidget> TextWidgets(int count, string text = "Row ")
         {
             return Enumerable.Range(1, count).Select(i => new DestinationPDF.PDFWidget
             {
                 Type = DestinationPDF.PDFWidgetType.HTMLText,
-                WidgetData = "{\"Value\":\"Row " + i + "\"}"
+                WidgetData = "{\"Value\":\"" + text + i + "\"}"
             }).ToList();
         }
 
@@ -37,6 +37,11 @@ namespace Tests
 
             Assert.StartsWith(Path.GetTempPath(), pdf.GetFileName());
             Assert.EndsWith(".pdf", pdf.GetFileName());
+
+            List<DestinationPDF.PDFWidget> badData = TextWidgets(1);
+            badData[0].WidgetData = "no json";
+            Assert.ThrowsAny<System.ArgumentException>(() => new DestinationPDF.DestinationPDF(badData));
+            Assert.ThrowsAny<IOException>(() => pdf.Save(Path.Combine(new TestPage().Folder, "none", "a.pdf")));
         }
 
         [Fact]
@@ -48,6 +53,11 @@ namespace Tests
 
             Assert.Equal(fileName, pdf.GetFileName());
             Assert.Equal(2, SaveAndRead(pdf).PageCount);
+
+            //--Long rows wrap in the column between the margins, onto more pages
+            string words = string.Concat(Enumerable.Repeat("word ", 80));
+            Assert.True(SaveAndRead(new DestinationPDF.DestinationPDF(TextWidgets(10, words),
+                new PDFDocumentAttributes { MarginLeft = 250, MarginRight = 250 })).PageCount > 1);
         }
 
         [Fact]
@@ -58,6 +68,7 @@ namespace Tests
 
             stream.Position = 0;
             Assert.Equal(1, PdfReader.Open(stream, PdfDocumentOpenMode.Import).PageCount);
+            Assert.Throws<System.NotSupportedException>(() => new DestinationPDF.DestinationPDF(TextWidgets(3)).Save(new MemoryStream(new byte[0], false)));
         }
 
         [Fact]
@@ -76,6 +87,8 @@ namespace Tests
                 .Pages[0].Resources.Elements.GetDictionary("/XObject");
 
             Assert.NotNull(images);
+            widget.WidgetData = "{\"FullPath\":\"no url\"}";
+            Assert.ThrowsAny<System.Exception>(() => new DestinationPDF.DestinationPDF(new List<DestinationPDF.PDFWidget> { widget }));
             Assert.Contains(images.Elements.Values.Select(image => ((PdfDictionary)((PdfReference)image).Value).Elements.GetInteger("/Width")), width => width == 300);
         }
     }

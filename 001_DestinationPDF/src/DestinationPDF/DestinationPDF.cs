@@ -105,7 +105,7 @@ namespace DestinationPDF
                 //--Layout
                 MigraDocCore.DocumentObjectModel.Tables.Table tableLayout = sectionPdf.AddTable();
                 MigraDocCore.DocumentObjectModel.Tables.Column columnTable = tableLayout.AddColumn();
-                columnTable.Width =(float)DocMigra.DefaultPageSetup.PageWidth - (float)DocMigra.DefaultPageSetup.LeftMargin - (float)DocMigra.DefaultPageSetup.RightMargin;
+                columnTable.Width =(float)DocMigra.DefaultPageSetup.PageWidth - (float)(DocAttributes.MarginLeft ?? DocMigra.DefaultPageSetup.LeftMargin.Point) - (float)(DocAttributes.MarginRight ?? DocMigra.DefaultPageSetup.RightMargin.Point);
 
                 //--Render output
                 DocumentRenderer renderObj = new DocumentRenderer(DocMigra);
@@ -147,6 +147,7 @@ namespace DestinationPDF
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -163,7 +164,7 @@ namespace DestinationPDF
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
         public void Save(Stream stream)
@@ -177,7 +178,7 @@ namespace DestinationPDF
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
 

@@ -81,6 +81,7 @@ namespace DestinationPDF
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
