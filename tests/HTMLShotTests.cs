@@ -5,8 +5,12 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
+
+//--The temp-file checks count the temp folder's files: no other test may make some meanwhile
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
@@ -19,8 +23,10 @@ namespace Tests
         public void PageByUrlIsSizedFromItsContentOrAsGiven()
         {
             string url = Page.Write("page/index.html", PageHTML);
+            string[] tempFiles = Directory.GetFiles(Path.GetTempPath());
 
             Bitmap fromContent = HTMLShot.HTMLShot.GetHTMLShot(url);
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(tempFiles));
             Assert.True(fromContent.Width > 40 && fromContent.Height > 30);
             Assert.True(TestPage.Shows(fromContent, TestPage.Red));
 
@@ -73,12 +79,14 @@ namespace Tests
         public void ExporterDrawsTheFileOfItsParameters()
         {
             Exporters::HTMLShot.IExporter exporter = new Exporters::HTMLShot.HTMLShot();
+            string[] tempFiles = Directory.GetFiles(Path.GetTempPath());
 
             Bitmap shot = (Bitmap)exporter.DrawFile(new Dictionary<string, object>
             {
                 { "URL", Page.Url("page/index.html") }, { "HTMLString", PageHTML }, { "Width", 300 }, { "Height", 200 }
             });
 
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(tempFiles));
             Assert.Equal(new Size(300, 200), shot.Size);
             Assert.True(TestPage.Shows(shot, TestPage.Red));
         }

@@ -316,6 +316,7 @@ public static class HTMLShot
                 {
                     Thread.Sleep(25);
                 }
+                File.Delete(Path.ChangeExtension(this.TempFilePath, "tmp"));
             }
             catch (Exception) { }
         }

@@ -71,6 +71,8 @@ namespace HTMLShot
                 //waiting for finish this operation in the temprary thread
                 while (SSThread.IsAlive)
                     Thread.Sleep(25);
+                try { File.Delete(Path.ChangeExtension(TempFilePath, "tmp")); }
+                catch { }
 
                 if (MsLog != "")
                     throw new Exception(MsLog);
