@@ -87,9 +87,10 @@ namespace Tests
                 .Pages[0].Resources.Elements.GetDictionary("/XObject");
 
             Assert.NotNull(images);
+            Assert.Contains(images.Elements.Values.Select(image => ((PdfDictionary)((PdfReference)image).Value).Elements.GetInteger("/Width")), width => width == 300);
+
             widget.WidgetData = "{\"FullPath\":\"no url\"}";
             Assert.ThrowsAny<System.Exception>(() => new DestinationPDF.DestinationPDF(new List<DestinationPDF.PDFWidget> { widget }));
-            Assert.Contains(images.Elements.Values.Select(image => ((PdfDictionary)((PdfReference)image).Value).Elements.GetInteger("/Width")), width => width == 300);
         }
     }
 }
