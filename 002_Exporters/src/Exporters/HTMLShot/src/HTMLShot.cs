@@ -40,13 +40,13 @@ namespace HTMLShot
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="htlmsParams">Parameters with the absolute url or the html to create the screenshot</param> 
-        public HTMLShot(HTMLShotParameters htlmsParams)
+        /// <param name="htmlShotParams">Parameters with the absolute url or the html to create the screenshot</param> 
+        public HTMLShot(HTMLShotParameters htmlShotParams)
         {
             try
             {
                 TempFilePath = Path.ChangeExtension(Path.GetTempFileName(), "html");
-                Parameters = htlmsParams;
+                Parameters = htmlShotParams;
                 Parameters.FullUrl = ValidateURL(Parameters.URL);
                 MsLog = "";
                 StartSTAThread();
@@ -165,11 +165,11 @@ namespace HTMLShot
 
                 for (int i = 1; i <= relativeDepth; i++)
                 {
-                    string rPatternRsource = "([\'|\"])(\\.\\.[/]{1,})" + "{1," + i + "}" + "(([a-zA-Z0-9-_]{1,}[/]{1,}){1,}[a-zA-Z0-9-_]{1,}\\.[a-zA-Z0-9-_]{1,})";
-                    if (Regex.Matches(Parameters.HTMLString, rPatternRsource, RegexOptions.IgnoreCase).Count > 0)
+                    string rPatternResource = "([\'|\"])(\\.\\.[/]{1,})" + "{1," + i + "}" + "(([a-zA-Z0-9-_]{1,}[/]{1,}){1,}[a-zA-Z0-9-_]{1,}\\.[a-zA-Z0-9-_]{1,})";
+                    if (Regex.Matches(Parameters.HTMLString, rPatternResource, RegexOptions.IgnoreCase).Count > 0)
                     {
                         string replace = "$1" + BuildApplicationPath(spliteUrl, (i + 1)) + "$3";
-                        Parameters.HTMLString = Regex.Replace(Parameters.HTMLString, rPatternRsource, replace, RegexOptions.Multiline);
+                        Parameters.HTMLString = Regex.Replace(Parameters.HTMLString, rPatternResource, replace, RegexOptions.Multiline);
                     }
                 }
 
