@@ -438,16 +438,16 @@ public static class HTMLShot
         /// </summary>
         private string BuildApplicationPath(string[] splitedUrlReferer, int depth)
         {
-            string t = "";
+            string path = "";
             try
             {
                 for (int i = 0; i < (splitedUrlReferer.Length - depth); i++)
                 {
-                    t += splitedUrlReferer[i] + "/";
+                    path += splitedUrlReferer[i] + "/";
                 }
             }
             catch (Exception) { }
-            return t;
+            return path;
         }
         #endregion Format HTML string.
     }
